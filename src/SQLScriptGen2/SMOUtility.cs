@@ -4,6 +4,7 @@ using System.Collections.Specialized;
 using System.Text;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
+using Microsoft.SqlServer.Management.Sdk.Sfc;
 using System.Data;
 using System.Collections.ObjectModel;
 
@@ -163,8 +164,7 @@ namespace SQLScriptGen2
             if (!String.IsNullOrEmpty(outputFolder))
             {
                 options.FileName =
-                      outputFolder.TrimEnd('\\') +
-                      "\\" + spName + ".sql";
+                      System.IO.Path.Combine(outputFolder, spName + ".sql");
             }
             options.Default = true;
             options.IncludeHeaders = scriptDrop;

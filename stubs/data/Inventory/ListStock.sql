@@ -1,0 +1,3 @@
+CREATE PROCEDURE dbo.ListStock
+AS
+SELECT * FROM Stock

@@ -1,0 +1,3 @@
+CREATE PROCEDURE dbo.GetCustomers
+AS
+SELECT * FROM Customers

@@ -1,0 +1,3 @@
+CREATE PROCEDURE dbo.GetOrders @CustomerId int
+AS
+SELECT * FROM Orders WHERE CustomerId = @CustomerId
