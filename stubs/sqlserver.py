@@ -44,23 +44,18 @@ def like(pattern, s):  # SMO writes a literal c as [c]
         r"\[(.)\]|(.)", pattern.replace("''", "'"), re.S)), s, re.I | re.S)
 
 
-def names(q):
-    return re.findall(r'AS \[(\w+)\]', q)
-
-
-def row(q, db, sp=None):
-    # the columns that q names, of database db or of its procedure sp; bit ones false unless set
+def row(q, cols, db, sp=None):
+    # the columns cols that q names, of database db or of its procedure sp; bit ones false unless set
     v = dict(Name=sp or db, DatabaseName=db, DatabaseName2=db, Collation=COLLATION, DefaultSchema='dbo',
              CatalogCollation=0, ContainmentType=0)
     if sp:
         v.update(Schema='dbo', ExecutionContext=1, ImplementationType=1, AnsiNullsStatus=True,
                  QuotedIdentifierStatus=True, Definition=text(db, sp), StoredProcedure_Urn="Server[@Name='%s']/"
                  "Database[@Name='%s']/StoredProcedure[@Name='%s' and @Schema='dbo']" % (HOST, db, sp))
-    return [v.get(n, False if n.startswith('Is') or 'AS bit) AS [%s]' % n in q else '') for n in names(q)]
+    return [v.get(n, False if n.startswith('Is') or 'AS bit) AS [%s]' % n in q else '') for n in cols]
 
 
 def answer(q, p, c):
-    m, t = re.search(r'name=(@\w+)', q), re.search(r"like N'((?:[^']|'')*)'", q)
     if q.startswith('use ['):
         c['db'] = q[5:-1]
         return done()
@@ -75,14 +70,16 @@ def answer(q, p, c):
         return rs([''], [('true',)])
     if 'COLLATIONPROPERTY(' in q:
         return rs(['', ''], [(1033, 196609)])
+    cols = re.findall(r'AS \[(\w+)\]', q)
+    m, t = re.search(r'name=(@\w+)', q), re.search(r"like N'((?:[^']|'')*)'", q)
     if re.search('all_parameters|numbered_procedures', q):
-        return rs(names(q), [])
+        return rs(cols, [])
     if 'sys.databases AS dtb' in q:
-        return rs(names(q), [row(q, d) for d in dbs() if not m or d == p[m[1]]])
+        return rs(cols, [row(q, cols, d) for d in dbs() if not m or d == p[m[1]]])
     if 'sys.all_objects AS sp' in q:
-        return rs(names(q), [row(q, c['db'], sp) for sp in procs(c['db'])
-                             if (not m or sp == p[m[1]]) and (not t or like(t[1], text(c['db'], sp)))])
-    return rs(names(q), [row(q, c['db'])]) if names(q) else done()
+        return rs(cols, [row(q, cols, c['db'], sp) for sp in procs(c['db'])
+                         if (not m or sp == p[m[1]]) and (not t or like(t[1], text(c['db'], sp)))])
+    return rs(cols, [row(q, cols, c['db'])]) if cols else done()
 
 
 def params(d):  # an RPC's statement, and its parameters by name
