@@ -66,15 +66,13 @@ namespace SQLScriptGen2
 
         public static Collection<string> GetServers()
         {
-            Collection<string> ret1 = new Collection<string>();
+            Collection<string> servers = new Collection<string>();
             DataTable dt = SmoApplication.EnumAvailableSqlServers();
-            DataRowView dr1;
-            foreach (object item in dt.DefaultView)
+            foreach (DataRowView row in dt.DefaultView)
             {
-                dr1 = (DataRowView)item;
-                ret1.Add(dr1["Name"].ToString());
+                servers.Add(row["Name"].ToString());
             }
-            return ret1;
+            return servers;
         }
         public Collection<string> GetDatabaseNames()
         {
