@@ -149,9 +149,9 @@ namespace SQLScriptGen2
                 throw new Exception(string.Format(
                     "Stored Procedure '{0}' does not exist.", spName));
             StringBuilder script = new StringBuilder();
-            StringCollection tt = sp.Script(options);
-            foreach (string t in tt)
-                script.AppendLine(t);
+            StringCollection lines = sp.Script(options);
+            foreach (string line in lines)
+                script.AppendLine(line);
 
             return script.ToString();
         }
